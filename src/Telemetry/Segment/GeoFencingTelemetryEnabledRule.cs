@@ -4,7 +4,7 @@
  * one expected for the configured geofence region. The answer is cached in IMemoryCache for one
  * hour under one fixed key, so the lookup runs at most once an hour per cache, whatever region
  * later callers pass. Any failure to fetch or parse the settings gives an empty host, which blocks
- * sending.
+ * sending. When the caller cancels, the cancellation is thrown and nothing is cached.
  */
 using System.Text.Json;
 using Microsoft.Extensions.Caching.Memory;
@@ -69,7 +69,7 @@ internal class GeoFencingTelemetryEnabledRule : ITelemetryEnabledRule
                 return true;
             }
 
-            var apiHostFromCdn = await GetApiHostFromSegmentSettingsAsync();
+            var apiHostFromCdn = await GetApiHostFromSegmentSettingsAsync(cancellationToken);
             if (string.IsNullOrEmpty(apiHostFromCdn))
             {
                 return false;
@@ -79,24 +79,26 @@ internal class GeoFencingTelemetryEnabledRule : ITelemetryEnabledRule
         });
     }
 
-    private async Task<string> GetApiHostFromSegmentSettingsAsync()
+    private async Task<string> GetApiHostFromSegmentSettingsAsync(CancellationToken cancellationToken)
     {
         HttpClient httpClient = _httpClientFactory.CreateClient();
         string cdnUrl = $"https://cdn.segment.com/v1/projects/{_writeKey}/settings";
         HttpResponseMessage response = new();
         try
         {
-            response = await httpClient.GetAsync(cdnUrl);
+            response = await httpClient.GetAsync(cdnUrl, cancellationToken);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException
+            && !cancellationToken.IsCancellationRequested)
         {
             _logger.LogSegmentApiRequestError(cdnUrl, ex.Message);
+            return string.Empty;
         }
 
         // Returns an empty host if unable to retrieve settings
         if (response.IsSuccessStatusCode)
         {
-            var content = await response.Content.ReadAsStringAsync();
+            var content = await response.Content.ReadAsStringAsync(cancellationToken);
 
             try
             {
