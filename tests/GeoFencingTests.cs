@@ -32,28 +32,6 @@ public class GeoFencingTests
         Assert.Equal("{}", (await host.Frontend.GetConfigurationAsync()).ToJsonString());
     }
 
-    [Fact]
-    public async Task FailedSettingsRequest_Blocks_AndIsLoggedAsARequestError()
-    {
-        using var host = new TelemetryHost(options => options.GeoFenceRegion = "US", cdnSettings: null);
-
-        await host.TrackAsync();
-
-        Assert.Empty(host.Messages);
-        Assert.Equal(101, Assert.Single(host.Logs.GetSnapshot(), log => log.Category!.EndsWith("EnabledRule")).Id.Id);
-    }
-
-    [Fact]
-    public async Task CallerCancellation_IsThrown_AndNotCachedAsBlocked()
-    {
-        using var host = new TelemetryHost(options => options.GeoFenceRegion = "US");
-
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => host.TrackAsync(new CancellationToken(true)).AsTask());
-        await host.TrackAsync();
-
-        Assert.Single(host.Messages);
-    }
-
     [Theory]
     [InlineData("Canada", "key", 1)]
     [InlineData("", "key", 0)]

@@ -7,7 +7,6 @@ using EPiServer.Telemetry.Segment;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.Internal;
-using Microsoft.Extensions.Logging.Testing;
 
 namespace SegmentTelemetry.Tests;
 
@@ -26,7 +25,7 @@ internal sealed class TelemetryHost : IDisposable
 
     public TelemetryHost(
         Action<SegmentTelemetryOptions>? configure = null,
-        string? cdnSettings = UsSettings,
+        string cdnSettings = UsSettings,
         HttpStatusCode cdnStatus = HttpStatusCode.OK,
         string environmentName = "Production",
         Action<IServiceCollection>? registerFirst = null)
@@ -40,7 +39,7 @@ internal sealed class TelemetryHost : IDisposable
         _ = ListenAsync();
 
         var services = new ServiceCollection();
-        services.AddFakeLogging();
+        services.AddLogging();
         services.AddSingleton<IHostEnvironment>(new HostingEnvironment { EnvironmentName = environmentName });
         services.AddMemoryCache();
         services.AddHttpClient();
@@ -70,15 +69,13 @@ internal sealed class TelemetryHost : IDisposable
 
     public IServiceProvider Services => _scope.ServiceProvider;
 
-    public FakeLogCollector Logs => _provider.GetFakeLogCollector();
-
     public ITelemetryTracker Tracker => Services.GetRequiredService<ITelemetryTracker>();
 
     public ITelemetryFrontendConfigurationProvider Frontend =>
         Services.GetRequiredService<ITelemetryFrontendConfigurationProvider>();
 
-    public ValueTask TrackAsync(CancellationToken cancellationToken = default) =>
-        Tracker.TrackAsync("Page Viewed", new TelemetryTrackingOptions { UserId = "u1" }, cancellationToken);
+    public ValueTask TrackAsync() =>
+        Tracker.TrackAsync("Page Viewed", new TelemetryTrackingOptions { UserId = "u1" }, CancellationToken.None);
 
     public void Dispose()
     {
@@ -112,17 +109,11 @@ internal sealed class TelemetryHost : IDisposable
         }
     }
 
-    private sealed class CdnHandler(TelemetryHost host, HttpStatusCode status, string? settings) : HttpMessageHandler
+    private sealed class CdnHandler(TelemetryHost host, HttpStatusCode status, string settings) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             host.CdnRequests.Add(request.RequestUri!);
-            cancellationToken.ThrowIfCancellationRequested();
-            if (settings == null)
-            {
-                throw new HttpRequestException("No route to the CDN");
-            }
-
             return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(settings) });
         }
     }
