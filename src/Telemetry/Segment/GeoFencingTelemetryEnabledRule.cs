@@ -83,7 +83,7 @@ internal class GeoFencingTelemetryEnabledRule : ITelemetryEnabledRule
     {
         HttpClient httpClient = _httpClientFactory.CreateClient();
         string cdnUrl = $"https://cdn.segment.com/v1/projects/{_writeKey}/settings";
-        HttpResponseMessage response = new();
+        HttpResponseMessage response;
         try
         {
             response = await httpClient.GetAsync(cdnUrl, cancellationToken);
@@ -116,7 +116,7 @@ internal class GeoFencingTelemetryEnabledRule : ITelemetryEnabledRule
         }
         else
         {
-            _logger.LogSegmentApiRetrievalFailure(cdnUrl, response.StatusCode, response?.ReasonPhrase);
+            _logger.LogSegmentApiRetrievalFailure(cdnUrl, response.StatusCode, response.ReasonPhrase);
         }
 
         return string.Empty;
